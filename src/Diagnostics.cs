@@ -77,6 +77,21 @@ public static partial class Diagnostics
         }
     }
 
+    /// <summary>
+    /// A process that exits or refuses access while it is read is left out, so the rest are the
+    /// "læsbare processer" Performance names.
+    /// </summary>
+    internal static Dictionary<int, (string Name, TimeSpan Cpu, long Memory)> ReadProcesses(Process[] processes)
+    {
+        var values = new Dictionary<int, (string Name, TimeSpan Cpu, long Memory)>();
+        foreach (var process in processes)
+        {
+            try { values[process.Id] = (process.ProcessName, process.TotalProcessorTime, process.WorkingSet64); }
+            catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        }
+        return values;
+    }
+
     public static string Network()
     {
         // Loopback and tunnel adapters are excluded so only real local links are listed.
@@ -99,7 +114,8 @@ public static partial class Diagnostics
     {
         token.ThrowIfCancellationRequested();
         var replies = new List<long>();
-        var target = IPAddress.Parse("8.8.8.8");
+        // EVVORIO_PING_TARGET lets tests ping loopback instead of Google's public DNS server.
+        var target = IPAddress.Parse(Environment.GetEnvironmentVariable("EVVORIO_PING_TARGET") ?? "8.8.8.8");
         using var ping = new Ping();
         try
         {

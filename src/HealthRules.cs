@@ -8,7 +8,7 @@ public static class HealthRules
     /// </summary>
     public static Severity Rollup(IEnumerable<Check> checks) => checks.Select(check => check.Level).DefaultIfEmpty(Severity.Unknown).Max();
 
-    public static (string Headline, string Detail, Severity Status, int Unchecked) Overview(IReadOnlyList<Check> checks)
+    public static (string Title, string Detail, Severity Level, int UnknownCount) Overview(IReadOnlyList<Check> checks)
     {
         var unread = checks.Count(check => check.Level == Severity.Unknown);
         // Unknown checks are counted separately and excluded from the rollup.

@@ -17,6 +17,8 @@ namespace EvvoRio.Tryghed;
 
 internal sealed partial class MainWindow : Window
 {
+    private void Refresh() => Refresh(null);
+
     private void Refresh(Action<Snapshot>? completed)
     {
         IProgress<WorkStep> progress = new Progress<WorkStep>(ReportWork);
@@ -74,7 +76,7 @@ internal sealed partial class MainWindow : Window
                     cleanupResult = result;
                     feedback.Text = result.Name;
                     Render();
-                }, blockMaintenance: true);
+                });
         }, null, true);
         // The last cleanup result is shown as a card under the action on every render, not only
         // right after a run.
@@ -418,11 +420,11 @@ internal sealed partial class MainWindow : Window
                 // The check happens after an await, so the user may have left the page or closed
                 // the window in the meantime. The password is revealed only if this page is still
                 // shown.
-                if (await ConfirmWindowsPassword() && page == 11 && IsLoaded) RevealCredential(item);
+                if (await ConfirmWindowsSignInAsync() && page == 11 && IsLoaded) RevealCredential(item);
             }, tools, false);
             Action("Redigér", async () =>
             {
-                if (!await ConfirmWindowsPassword() || page != 11 || !IsLoaded) return;
+                if (!await ConfirmWindowsSignInAsync() || page != 11 || !IsLoaded) return;
                 // Remembering the item makes the next save replace it by Id instead of adding a
                 // copy.
                 editing = item;

@@ -220,7 +220,7 @@ internal sealed partial class MainWindow : Window
 
     private void Text(string value, double size = 16, bool bold = false) => body.Children.Add(Label(value, size, bold));
 
-    private static TextBlock Label(string value, double size, bool bold) => new()
+    private static TextBlock Label(string value, double size, bool bold = false) => new()
     {
         Text = value,
         FontSize = largeText ? size * 1.16 : size,

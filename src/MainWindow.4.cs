@@ -37,8 +37,8 @@ internal sealed partial class MainWindow : Window
         try
         {
             defenderResult = await DefenderScan.Run(full, progress, cancellation.Token);
-            // Only a result with level Ok is recorded as a confirmed scan.
-            if (defenderResult.Level == Severity.Ok)
+            // Only a result with level Good is recorded as a confirmed scan.
+            if (defenderResult.Level == Severity.Good)
             {
                 RecordConfirmedScan(full, defenderResult);
             }
@@ -106,7 +106,7 @@ internal sealed partial class MainWindow : Window
                     // cleared in the callback and could change while it runs.
                     var before = visitBefore;
                     var text = visitWork.Trim();
-                    var next = visitNext.Trim();
+                    var next = (visitNext ?? "").Trim();
                     if (before is not null)
                     {
                         Refresh(after =>
@@ -125,6 +125,10 @@ internal sealed partial class MainWindow : Window
         if (visits.Count == 0)
         {
             Card("Ingen servicebesøg registreret", "Her kan du senere finde det arbejde, EvvoRio har udført.");
+        }
+        else
+        {
+            Action("Gem servicerapport som PDF", () => ExportServiceReport(visits), null, false);
         }
         // Newest visits are shown first, assuming the journal returns them in the order they were
         // appended.
@@ -161,6 +165,36 @@ internal sealed partial class MainWindow : Window
             }
         }
         Action("Få hjælp af Mikkel", () => Navigate(9), null, false);
+    }
+
+    private void ExportServiceReport(IReadOnlyList<ServiceVisit> visits)
+    {
+        // Newest first, as ServicePage lists them; the first is selected before the dialog shows,
+        // so the preview is filled and Export always has a visit.
+        ReportExport export = new()
+        {
+            owner = this,
+            visits = visits.Reverse().ToArray(),
+            picker = new() { Margin = new(0, 4, 0, 10) },
+            preview = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MinHeight = 260, Padding = new(10), VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+        };
+        foreach (var visit in export.visits)
+        {
+            export.picker.Items.Add($"{visit.Finished:d} · {visit.Work}");
+        }
+        StackPanel panel = new() { Margin = new(22) };
+        panel.Children.Add(Label("Gem servicerapport som PDF", 24, true));
+        panel.Children.Add(export.picker);
+        panel.Children.Add(export.preview);
+        export.dialog = new() { Title = "Servicerapport", Owner = this, Width = 600, MaxHeight = SystemParameters.WorkArea.Height, SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+        export.dialog.SetResourceReference(BackgroundProperty, "Canvas");
+        export.dialog.SetResourceReference(ForegroundProperty, "Ink");
+        export.picker.SelectionChanged += export.OnVisitSelected;
+        Action("Gem som PDF", export.Export, panel, true);
+        Action("Luk", export.dialog.Close, panel, false);
+        export.picker.SelectedIndex = 0;
+        export.dialog.ShowDialog();
     }
 
     /// <summary>
@@ -371,7 +405,7 @@ internal sealed partial class MainWindow : Window
                 SaveVault(vault, merged);
             }
         }
-        catch (Exception exception) when (Recoverable(exception) || exception is System.Security.Cryptography.CryptographicException)
+        catch (Exception exception) when (Recoverable(exception) || exception is System.Security.Cryptography.CryptographicException or InvalidDataException)
         {
             feedback.Text = "Sikkerhedskopien kunne ikke behandles. Kontrollér filen og gendannelsespasswordet.";
         }
@@ -591,14 +625,8 @@ internal sealed partial class MainWindow : Window
             problemMarks.Clear();
             Render();
         }, shareButtons, false);
-        Action("Gem billede", () => SaveProblemImage(), shareButtons, true);
-        Action("Gem og åbn mail til Mikkel", () =>
-        {
-            if (SaveProblemImage())
-            {
-                Mail("Skærmbillede af et IT- eller mailproblem", "Hej Mikkel,%0A%0AJeg har markeret problemet på skærmbilledet.%0A%0APæn hilsen");
-            }
-        }, shareButtons, false);
+        Action("Gem billede", () => SaveProblemImage(false), shareButtons, true);
+        Action("Gem og åbn mail til Mikkel", () => SaveProblemImage(true), shareButtons, false);
 
         void UsePaste()
         {

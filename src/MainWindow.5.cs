@@ -284,8 +284,8 @@ internal sealed partial class MainWindow : Window
         if (!advanced)
         {
             var compactGrid = CompactGrid();
-            AddCompact(compactGrid, "Min startside", "Åbn dine egne hjemmesider med ét klik.", 0, "Cyan", PersonalHome);
-            AddCompact(compactGrid, "Vis Anders, hvad der skete", "Markér et problem på et skærmbillede.", 9, "Violet", () => SendProblemScreenshot());
+            AddCompact(compactGrid, "Min startside", "Åbn dine egne hjemmesider med ét klik.", 0, "Cyan", () => Navigate(15));
+            AddCompact(compactGrid, "Vis Anders, hvad der skete", "Markér et problem på et skærmbillede.", 9, "Violet", () => Navigate(16));
             var links = ReadHomeLinks();
             if (links.Length > 0)
             {
@@ -307,7 +307,7 @@ internal sealed partial class MainWindow : Window
                     shortcut.Content = content;
                     shortcuts.Children.Add(shortcut);
                 }
-                Action("Se alle genveje", PersonalHome, shortcuts, false);
+                Action("Se alle genveje", () => Navigate(15), shortcuts, false);
             }
         }
         Section(advanced ? "Vælg et værktøj" : "Hvad vil du have hjælp til?");
@@ -338,8 +338,8 @@ internal sealed partial class MainWindow : Window
         };
         foreach (var item in advanced ? advancedTools : normalTools)
         {
-            // The first tuple item is the page number, used both for the tile and for PageSelect.
-            var button = Tile(item.Item2, item.Item3, item.Item1, item.Item4, () => PageSelect(item.Item1));
+            // The first tuple item is the page number, used both for the tile and for Navigate.
+            var button = Tile(item.Item2, item.Item3, item.Item1, item.Item4, () => Navigate(item.Item1));
             button.MinHeight = 78;
             button.Margin = new Thickness(0, 0, 12, 12);
             tools.Children.Add(button);

@@ -14,6 +14,10 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class u
     {
+        public MainWindow nh;
+        public Canvas picture;
+        public System.Windows.Shapes.Rectangle? draft;
+        public Point? origin;
         internal void CancelDraft(object sender, System.Windows.Input.MouseEventArgs args)
         {
             // Removes the unfinished shape from the canvas and forgets its start point, so the

@@ -23,6 +23,17 @@ internal sealed record Preferences(
     /// than read into the old shape.
     /// </summary>
     private static string FilePath(string root) => Path.Combine(root, "visning-v1.json");
+
+    /// <summary>
+    /// A missing, unreadable or malformed file, or a literal JSON null, gives the defaults, so the
+    /// window always opens; fields absent from the file take their default values.
+    /// </summary>
+    internal static Preferences Load(string root)
+    {
+        try { return JsonSerializer.Deserialize<Preferences>(File.ReadAllText(FilePath(root))) ?? new Preferences(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return new Preferences(); }
+    }
+
     internal void Save(string root)
     {
         Directory.CreateDirectory(root);

@@ -15,6 +15,32 @@ internal sealed class Vault
 
 	private String FilePath => Path.Combine( this.directory, "adgangskoder.v1.dpapi" );
 
+	// No file yet means no saved logins. A file protected by another Windows account throws
+	// CryptographicException, which the caller reports.
+	internal IReadOnlyList<Credential> Load()
+	{
+		Byte[] encrypted;
+		try
+		{
+			encrypted = File.ReadAllBytes( this.FilePath );
+		}
+		catch ( Exception error ) when ( error is FileNotFoundException or DirectoryNotFoundException )
+		{
+			return Array.Empty<Credential>();
+		}
+
+		Byte[] json = ProtectedData.Unprotect( encrypted, null, DataProtectionScope.CurrentUser );
+		try
+		{
+			return JsonSerializer.Deserialize<Credential[]>( json ) ?? Array.Empty<Credential>();
+		}
+		finally
+		{
+			// The plaintext JSON is wiped once the list is built, as Save does.
+			CryptographicOperations.ZeroMemory( json );
+		}
+	}
+
 	internal void Save( IReadOnlyList<Credential> items )
 	{
 		Directory.CreateDirectory( this.directory );

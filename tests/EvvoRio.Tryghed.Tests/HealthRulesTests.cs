@@ -1,0 +1,45 @@
+namespace EvvoRio.Tryghed.Tests;
+
+public class HealthRulesTests
+{
+    private static Check[] Checks(params Severity[] levels) => levels.Select((level, index) => new Check($"Tjek {index}", level, "")).ToArray();
+
+    [Fact]
+    public void Overview_never_reports_good_while_a_check_is_unanswered()
+    {
+        var overview = HealthRules.Overview(Checks(Severity.Good, Severity.Good, Severity.Unknown));
+
+        Assert.Equal(Severity.Unknown, overview.Level);
+        Assert.Equal(1, overview.UnknownCount);
+        Assert.Equal("2 af 3 kontroller gav svar.", overview.Detail);
+        Assert.Equal(Severity.Warning, HealthRules.Overview(Checks(Severity.Warning, Severity.Unknown)).Level);
+    }
+
+    [Fact]
+    public void Score_needs_three_answers_and_is_capped_by_the_worst_level()
+    {
+        Assert.Null(HealthRules.Score(Checks(Severity.Good, Severity.Good, Severity.Unknown)));
+        Assert.Equal(100, HealthRules.Score(Checks(Severity.Good, Severity.Good, Severity.Good)));
+        Assert.Equal(74, HealthRules.Score(Checks(Severity.Good, Severity.Good, Severity.Good, Severity.Warning)));
+        Assert.Equal(49, HealthRules.Score(Checks(Severity.Good, Severity.Good, Severity.Good, Severity.Critical)));
+    }
+
+    [Theory]
+    [InlineData(1L << 30, 100L << 30, Severity.Critical)]
+    [InlineData(9L << 30, 10L << 30, Severity.Warning)]
+    [InlineData(400L << 30, 1000L << 30, Severity.Warning)]
+    [InlineData(60L << 30, 100L << 30, Severity.Good)]
+    [InlineData(1L, 0L, Severity.Unknown)]
+    public void Storage_thresholds(long free, long total, Severity expected) => Assert.Equal(expected, HealthRules.Storage(free, total));
+
+    [Fact]
+    public void Uptime_of_three_days_asks_for_a_restart()
+    {
+        var justUnder = HealthRules.Uptime(TimeSpan.FromDays(3) - TimeSpan.FromMinutes(1));
+        var three = HealthRules.Uptime(TimeSpan.FromDays(3));
+
+        Assert.Equal(Severity.Good, justUnder.Level);
+        Assert.Equal(Severity.Warning, three.Level);
+        Assert.Contains("Genstart", three.Detail);
+    }
+}
