@@ -16,6 +16,8 @@ internal static class WindowsPassword
     private const int ErrorInsufficientBuffer = 122;
     // Asks the credential provider for the user name and password in plain text.
     private const int CreduiwinGeneric = 0x1;
+    // The dialog's user name is packed as a generic credential to match CREDUIWIN_GENERIC.
+    private const int CredPackGenericCredentials = 0x4;
     private const int Logon32LogonInteractive = 2;
     private const int Logon32ProviderDefault = 0;
 
@@ -62,13 +64,13 @@ internal static class WindowsPassword
 
         var packedSize = 0;
         // The first call only reports the size the packed user name needs.
-        CredPackAuthenticationBufferW(0, account, "", IntPtr.Zero, ref packedSize);
+        CredPackAuthenticationBufferW(CredPackGenericCredentials, account, "", IntPtr.Zero, ref packedSize);
         var packed = Marshal.AllocCoTaskMem(packedSize);
         var output = IntPtr.Zero;
         uint outputSize = 0;
         try
         {
-            if (!CredPackAuthenticationBufferW(0, account, "", packed, ref packedSize))
+            if (!CredPackAuthenticationBufferW(CredPackGenericCredentials, account, "", packed, ref packedSize))
                 throw new Win32Exception(Marshal.GetLastPInvokeError());
             var info = new CredUiInfo
             {
