@@ -39,8 +39,8 @@ internal static class DefenderScan
         var kind = full ? "fuld" : "hurtig";
         return process.ExitCode switch
         {
-            0 => new Check("Microsoft Defender", Severity.Good, $"Microsoft Defender har gennemført en {kind} scanning uden fund."),
-            2 => new Check("Microsoft Defender", Severity.Warning, $"Microsoft Defender fandt mulige trusler under en {kind} scanning. Åbn Windows Sikkerhed, vælg Virus- og trusselsbeskyttelse og derefter Beskyttelseshistorik."),
+            0 => new Check("Microsoft Defender", Severity.Good, $"Microsoft Defender har gennemført en {kind} scanning og fandt ingen trusler, der kræver handling."),
+            2 => new Check("Microsoft Defender", Severity.Warning, $"Microsoft Defender fandt trusler, der kræver handling, under en {kind} scanning, eller scanningen kunne ikke gennemføres. Åbn Windows Sikkerhed, vælg Virus- og trusselsbeskyttelse og derefter Beskyttelseshistorik."),
             var code => new Check("Microsoft Defender", Severity.Unknown, $"Microsoft Defender afsluttede uden et sikkert resultat (kode {code}). Se Beskyttelseshistorik i Windows Sikkerhed."),
         };
     }

@@ -57,7 +57,10 @@ internal static class DesktopAlerts
             texts.Item(0).AppendChild(xml.CreateTextNode(title));
             texts.Item(1).AppendChild(xml.CreateTextNode(detail));
             var notifier = ToastNotificationManager.CreateToastNotifier(AppId);
-            if (notifier.Setting != NotificationSetting.Enabled) return false;
+            // Reading Setting throws until this app id has shown its first toast; the toast is
+            // then tried all the same, and only a setting that was read can refuse it.
+            try { if (notifier.Setting != NotificationSetting.Enabled) return false; }
+            catch (Exception) { }
             notifier.Show(new ToastNotification(xml) { Tag = key, Group = "EvvoRio" });
             return true;
         }

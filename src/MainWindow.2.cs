@@ -41,12 +41,13 @@ internal sealed partial class MainWindow : Window
         {
             snapshot = result;
             completed?.Invoke(result);
+            // Each finished check is saved, which is what builds the history that Reports lists;
+            // it is saved before the page is drawn, so Reports lists it at once.
+            data.Save(result);
             // In simple mode the first finished check on the home page (page 0) moves to the
             // results page. Every other case re-renders where the user already is.
             if (!advanced && page == 0) Navigate(1);
             else Render();
-            // Each finished check is saved, which is what builds the history that Reports lists.
-            data.Save(result);
             feedback.Text = "Sundhedstjekket er færdigt.";
             NotifyHealth(result);
             CheckReminders();

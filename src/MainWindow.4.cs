@@ -557,6 +557,9 @@ internal sealed partial class MainWindow : Window
         {
             if (origin is not { } start || draft is null)
             {
+                // A click that did not move drew no draft, but it still ends the press.
+                origin = null;
+                picture.ReleaseMouseCapture();
                 return;
             }
             var current = mouse.GetPosition(picture);

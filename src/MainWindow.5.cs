@@ -187,8 +187,8 @@ internal sealed partial class MainWindow : Window
         {
             if (!Confirm("Vil du fjerne genvejen til " + link.Name + "?")) return;
             // Re-reads the file before filtering so a change made since the page was drawn is
-            // kept, then deletes the cached icon by id.
-            Execute(() => { WriteAlertData(HomeLinksFile, ReadHomeLinks().Where(item => item.Id != link.Id).ToArray()); File.Delete(IconFile(link.Id)); Render(); });
+            // kept, then deletes the cached icon by id when one was saved.
+            Execute(() => { WriteAlertData(HomeLinksFile, ReadHomeLinks().Where(item => item.Id != link.Id).ToArray()); if (File.Exists(IconFile(link.Id))) File.Delete(IconFile(link.Id)); Render(); });
         });
         tile.ContextMenu = menu;
         StyleShortcut(tile);
@@ -248,7 +248,7 @@ internal sealed partial class MainWindow : Window
         if (dialog.ShowDialog() != true || saved is null) return;
         feedback.Text = "Genvejen er gemt.";
         // A changed address makes the cached icon stale, so it is deleted before the page redraws.
-        if (before?.Url != saved.Url) Execute(() => File.Delete(IconFile(saved.Id)));
+        if (before?.Url != saved.Url && File.Exists(IconFile(saved.Id))) Execute(() => File.Delete(IconFile(saved.Id)));
         Render();
         // Fetches an icon when the address changed or none is cached; this runs after Render so
         // the tile first shows without one.

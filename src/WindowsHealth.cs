@@ -158,8 +158,8 @@ internal sealed class WindowsHealth
     }
 
     /// <summary>
-    /// productState bit 0x1000 means the product is switched on, and bit 0x10 means its
-    /// definitions are out of date.
+    /// productState bits 0xF000 hold the product's state (0 off, 1 on, 2 snoozed, 3 expired), so
+    /// only 0x1000 there means switched on; bit 0x10 means its definitions are out of date.
     /// </summary>
     private static Check ReadAntivirus()
     {
@@ -175,7 +175,7 @@ internal sealed class WindowsHealth
                 if (product["productState"] is not uint state)
                     return new Check("Antivirus", Severity.Unknown, "Windows Sikkerhed kunne ikke fortælle, om antivirusprogrammet er slået til.");
                 var name = product["displayName"] as string ?? "Antivirusprogram";
-                if ((state & 0x1000) == 0) continue;
+                if ((state & 0xF000) != 0x1000) continue;
                 ((state & 0x10) == 0 ? current : outdated).Add(name);
             }
         }

@@ -5,7 +5,7 @@ public class HealthRulesTests
     private static Check[] Checks(params Severity[] levels) => levels.Select((level, index) => new Check($"Tjek {index}", level, "")).ToArray();
 
     [Fact]
-    public void Overview_never_reports_good_while_a_check_is_unanswered()
+    public void OverviewNeverReportsGoodWhileACheckIsUnanswered()
     {
         var overview = HealthRules.Overview(Checks(Severity.Good, Severity.Good, Severity.Unknown));
 
@@ -16,7 +16,7 @@ public class HealthRulesTests
     }
 
     [Fact]
-    public void Score_needs_three_answers_and_is_capped_by_the_worst_level()
+    public void ScoreNeedsThreeAnswersAndIsCappedByTheWorstLevel()
     {
         Assert.Null(HealthRules.Score(Checks(Severity.Good, Severity.Good, Severity.Unknown)));
         Assert.Equal(100, HealthRules.Score(Checks(Severity.Good, Severity.Good, Severity.Good)));
@@ -30,10 +30,10 @@ public class HealthRulesTests
     [InlineData(400L << 30, 1000L << 30, Severity.Warning)]
     [InlineData(60L << 30, 100L << 30, Severity.Good)]
     [InlineData(1L, 0L, Severity.Unknown)]
-    public void Storage_thresholds(long free, long total, Severity expected) => Assert.Equal(expected, HealthRules.Storage(free, total));
+    public void StorageThresholds(long free, long total, Severity expected) => Assert.Equal(expected, HealthRules.Storage(free, total));
 
     [Fact]
-    public void Uptime_of_three_days_asks_for_a_restart()
+    public void UptimeOfThreeDaysAsksForARestart()
     {
         var justUnder = HealthRules.Uptime(TimeSpan.FromDays(3) - TimeSpan.FromMinutes(1));
         var three = HealthRules.Uptime(TimeSpan.FromDays(3));

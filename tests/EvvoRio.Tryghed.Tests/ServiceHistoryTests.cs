@@ -8,7 +8,7 @@ public class ServiceHistoryTests
     private static Snapshot Measured(params Check[] checks) => new(DateTimeOffset.Now, "Windows 11", "Pc", "1 dag", [], checks, "Ingen batteri");
 
     [Fact]
-    public void Visits_are_kept_in_order_and_saved_as_a_paged_pdf()
+    public void VisitsAreKeptInOrderAndSavedAsAPagedPdf()
     {
         var root = Directory.CreateTempSubdirectory().FullName;
         try
@@ -40,7 +40,7 @@ public class ServiceHistoryTests
     }
 
     [Fact]
-    public void Resolved_needs_a_finding_before_and_a_good_check_after()
+    public void ResolvedNeedsAFindingBeforeAndAGoodCheckAfter()
     {
         var before = Measured(new Check("Antivirus", Severity.Critical, ""), new Check("Genstart", Severity.Warning, ""), new Check("Windows Firewall", Severity.Good, ""));
         var after = Measured(new Check("Antivirus", Severity.Good, ""), new Check("Genstart", Severity.Warning, ""), new Check("Windows Firewall", Severity.Good, ""));
@@ -50,7 +50,7 @@ public class ServiceHistoryTests
     }
 
     [Fact]
-    public void Preview_lists_the_sections_in_order()
+    public void PreviewListsTheSectionsInOrder()
     {
         var before = Measured(new Check("Antivirus", Severity.Critical, ""));
         var after = Measured(new Check("Antivirus", Severity.Good, ""), new Check("Genstart", Severity.Warning, ""));
